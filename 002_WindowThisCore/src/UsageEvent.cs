@@ -1,0 +1,29 @@
+namespace WindowThis.Core;
+
+/// <summary>Kind of usage event.</summary>
+public enum UsageEventKind { ViewCreated }
+
+/// <summary>Outcome of the area-display relocation-on-resize decision.</summary>
+public enum AreaRelocateOutcome
+{
+    /// <summary>
+    /// Values follow declaration order, so adding a member in the middle renumbers the later ones.
+    /// </summary>
+    Original,
+    Relocated,
+    Unavailable
+}
+
+/// <summary>Capture mode recorded with usage events.</summary>
+public enum UsageCaptureMode
+{
+    Area,
+    Windows
+}
+
+/// <summary>Kind of view.</summary>
+public enum ViewKind
+{
+    Area,
+    Composition
+}
