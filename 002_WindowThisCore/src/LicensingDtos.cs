@@ -29,3 +29,40 @@ public static class LicensingMessages
     public const string ActivationLimitReached =
         "All activations for this license are currently in use. Deactivate the application on another computer or contact support for assistance.";
 }
+
+/// <summary>Outcome of activating a license key.</summary>
+public abstract record ActivationResult
+{
+    private ActivationResult() { }
+
+    /// <summary>The key was activated; the activation is what the host stores.</summary>
+    public sealed record Success(StoredActivation Activation) : ActivationResult;
+
+    /// <summary>The activation failed; <see cref="Message"/> is shown to the user.</summary>
+    public sealed record Failure(ActivationFailureKind Kind, string Message) : ActivationResult;
+}
+
+/// <summary>Outcome of re-validating a stored activation.</summary>
+public abstract record ValidationResult
+{
+    private ValidationResult() { }
+
+    /// <summary>Still valid; the activation carries the refreshed validation time.</summary>
+    public sealed record Valid(StoredActivation Activation) : ValidationResult;
+
+    /// <summary>The provider no longer accepts the activation.</summary>
+    public sealed record Invalid(string Message) : ValidationResult;
+
+    /// <summary>The provider could not be reached; the stored activation is kept.</summary>
+    public sealed record NetworkError(string Message) : ValidationResult;
+}
+
+/// <summary>Outcome of deactivating a stored activation.</summary>
+public abstract record DeactivationResult
+{
+    private DeactivationResult() { }
+
+    public sealed record Success : DeactivationResult;
+
+    public sealed record Failure(string Message) : DeactivationResult;
+}

@@ -34,3 +34,18 @@ public sealed record SavedView(
         new(id ?? Guid.NewGuid(), name.Trim(), created ?? DateTime.UtcNow,
             ViewKind.Composition, null, composition);
 }
+
+/// <summary>
+/// A saved fixed area: the region and the bounds of the monitor it lay on when saved, so a later
+/// session can tell whether the layout changed.
+/// </summary>
+public sealed record AreaSpec(PhysicalRegion Region, PhysicalRegion Monitor);
+
+/// <summary>
+/// A saved set of combined windows, found again by their matchers, and the output size when saved.
+/// </summary>
+public sealed record CompositionSpec(
+    IReadOnlyList<WindowMatcher> Windows,
+    bool MatchWindowTitles,
+    int OutputWidth,
+    int OutputHeight);

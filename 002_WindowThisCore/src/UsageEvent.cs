@@ -27,3 +27,6 @@ public enum ViewKind
     Area,
     Composition
 }
+
+/// <summary>One usage event as uploaded by <see cref="IUsageUploader"/>.</summary>
+public sealed record UsageEvent(UsageEventKind Kind, DateTimeOffset OccurredUtc, UsageCaptureMode CaptureMode);
