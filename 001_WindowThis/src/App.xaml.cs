@@ -107,13 +107,13 @@ public partial class App : Application
     {
         switch (action)
         {
-            case HotkeyAction.StartPreferred: _ = WindowCoordinator.Instance.StartPreferredAsync(); break;
+            case HotkeyAction.StartCapture: _ = WindowCoordinator.Instance.StartPreferredAsync(); break;
             case HotkeyAction.SelectArea: _ = WindowCoordinator.Instance.SelectAreaAsync(); break;
-            case HotkeyAction.PickWindows: _ = WindowCoordinator.Instance.PickWindowsAsync(); break;
+            case HotkeyAction.CombineWindows: _ = WindowCoordinator.Instance.PickWindowsAsync(); break;
             case HotkeyAction.FocusNextOutput: WindowCoordinator.Instance.FocusNextOutput(); break;
-            case HotkeyAction.ShowControls: _main?.ShowPage(); break;
-            case HotkeyAction.ToggleFreeze: WindowCoordinator.Instance.ToggleFreezeOnActiveOutput(); break;
-            case HotkeyAction.TogglePrivacyPause: WindowCoordinator.Instance.TogglePrivacyPauseOnActiveOutput(); break;
+            case HotkeyAction.ShowControlPanel: _main?.ShowPage(); break;
+            case HotkeyAction.FreezeResume: WindowCoordinator.Instance.ToggleFreezeOnActiveOutput(); break;
+            case HotkeyAction.PrivacyPause: WindowCoordinator.Instance.TogglePrivacyPauseOnActiveOutput(); break;
         }
     }
 
