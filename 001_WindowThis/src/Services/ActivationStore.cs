@@ -29,7 +29,7 @@ public sealed class ActivationStore
         && LicensingConfig.Default.TryResolve(
                Current.ProductId, Current.VariantId,
                out var edition, out _)
-        && edition is Edition.Pro or Edition.ProMac;
+        && edition is Edition.Pro or Edition.Business;
 
     /// <summary>
     /// Current is cleared first, so any early return or exception leaves no activation instead of a

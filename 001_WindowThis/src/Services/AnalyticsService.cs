@@ -89,7 +89,7 @@ public sealed class AnalyticsService
         _ = CaptureSafe("capture_completed", new Dictionary<string, object?>
         {
             ["mode"] = mode.ToString(),
-            ["combined_window_count"] = mode == UsageCaptureMode.Composite
+            ["combined_window_count"] = mode == UsageCaptureMode.Windows
                 ? combinedWindowCount
                 : 0,
             ["from_saved_view"] = fromSavedView,
