@@ -62,11 +62,11 @@ public partial class OutputWindow : Window
     /// Snapshot of what's on screen right now; null while privacy-paused.
     /// </summary>
     public ImageSource PreviewSource =>
-        _streamMode == OutputStreamMode.PrivacyPause ? null : _view.AsImage.Source;
+        _streamMode == OutputStreamMode.PrivacyPaused ? null : _view.AsImage.Source;
 
     public OutputStreamMode StreamMode => _streamMode;
-    public bool IsFrozen => _streamMode == OutputStreamMode.Freeze;
-    public bool IsPrivacyPaused => _streamMode == OutputStreamMode.PrivacyPause;
+    public bool IsFrozen => _streamMode == OutputStreamMode.Frozen;
+    public bool IsPrivacyPaused => _streamMode == OutputStreamMode.PrivacyPaused;
     public DateTime CreatedAt { get; } = DateTime.Now;
 
     public OutputWindow(CaptureRegion region, int number)
@@ -441,24 +441,24 @@ public partial class OutputWindow : Window
     public void ToggleFreeze()
     {
         if (!EnsurePresentationControls()) return;
-        SetStreamMode(_streamMode == OutputStreamMode.Freeze
+        SetStreamMode(_streamMode == OutputStreamMode.Frozen
             ? OutputStreamMode.Live
-            : OutputStreamMode.Freeze);
+            : OutputStreamMode.Frozen);
     }
 
     public void TogglePrivacyPause()
     {
         if (!EnsurePresentationControls()) return;
-        SetStreamMode(_streamMode == OutputStreamMode.PrivacyPause
+        SetStreamMode(_streamMode == OutputStreamMode.PrivacyPaused
             ? OutputStreamMode.Live
-            : OutputStreamMode.PrivacyPause);
+            : OutputStreamMode.PrivacyPaused);
     }
 
     private void SetStreamMode(OutputStreamMode mode)
     {
         if (_streamMode == mode) return;
         _streamMode = mode;
-        PrivacyPauseOverlay.Visibility = mode == OutputStreamMode.PrivacyPause
+        PrivacyPauseOverlay.Visibility = mode == OutputStreamMode.PrivacyPaused
             ? Visibility.Visible : Visibility.Collapsed;
         SyncCapturePaused();
         Changed?.Invoke();
@@ -469,7 +469,7 @@ public partial class OutputWindow : Window
         // Privacy pause does not pause capture; the overlay only covers it, while freeze and
         // minimize stop frames.
         var paused = WindowState == WindowState.Minimized ||
-                     _streamMode == OutputStreamMode.Freeze;
+                     _streamMode == OutputStreamMode.Frozen;
         _view.Paused = paused;
     }
 
