@@ -74,6 +74,7 @@ public partial class App : Application
         _tray.ExitRequested += ExitApp;
 
         _tray.Show();
+        _tray.RefreshSavedViewsMenu(SavedViewOperations.Views);
         WindowCoordinator.Instance.Outputs.CollectionChanged += (_, _) =>
             _tray.SetActiveOutputCount(WindowCoordinator.Instance.Outputs.Count);
         // Sets the initial count, because the handler above only fires on later changes.

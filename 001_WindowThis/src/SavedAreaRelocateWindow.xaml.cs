@@ -16,13 +16,13 @@ public partial class SavedAreaRelocateWindow : Window
 
     /// <summary>
     /// Builds the dialog text from the outcome; region is only read for its width and height, and
-    /// only when the outcome is not Blocked.
+    /// only when the outcome is not Unavailable.
     /// </summary>
     public SavedAreaRelocateWindow(AreaRelocateOutcome outcome, PhysicalRegion region)
     {
         InitializeComponent();
 
-        if (outcome == AreaRelocateOutcome.Blocked)
+        if (outcome == AreaRelocateOutcome.Unavailable)
         {
             HeadlineText.Text = "This saved area is not available";
             BodyText.Text = "The monitor for this saved area is missing or the layout changed too much. Pick a new area or cancel.";
@@ -32,7 +32,7 @@ public partial class SavedAreaRelocateWindow : Window
         else
         {
             HeadlineText.Text = "This saved area moved";
-            BodyText.Text = outcome == AreaRelocateOutcome.MonitorChanged
+            BodyText.Text = outcome == AreaRelocateOutcome.Relocated
                 ? $"The area will open at {region.Width} × {region.Height} on the nearest matching monitor."
                 : $"The area will open at {region.Width} × {region.Height} at the saved position.";
         }
