@@ -1,5 +1,4 @@
-using System.Runtime.InteropServices;
-using WindowThis.Interop;
+using WindowThis.Controls;
 
 namespace WindowThis.Capture.Direct;
 
@@ -30,42 +29,17 @@ public static class DesktopRectCopy
         int copyH = y1 - y0;
         if (copyW <= 0 || copyH <= 0 || dest.Length < destWidth * destHeight * 4) return false;
 
-        nint screenDc = NativeMethods.GetDC(0);
-        if (screenDc == 0) return false;
-        nint memDc = NativeMethods.CreateCompatibleDC(screenDc);
-        var header = new NativeMethods.BITMAPINFOHEADER
-        {
-            biSize = Marshal.SizeOf<NativeMethods.BITMAPINFOHEADER>(),
-            biWidth = copyW,
-            // A negative height makes the DIB top-down, matching the buffer's row order.
-            biHeight = -copyH,
-            biPlanes = 1,
-            biBitCount = 32,
-            biCompression = NativeMethods.BI_RGB
-        };
-        nint dib = NativeMethods.CreateDIBSection(screenDc, ref header, NativeMethods.DIB_RGB_COLORS, out nint bits, 0, 0);
         try
         {
-            if (memDc == 0 || dib == 0 || bits == 0) return false;
-            nint old = NativeMethods.SelectObject(memDc, dib);
-            bool copied = NativeMethods.BitBlt(memDc, 0, 0, copyW, copyH, screenDc,
-                srcX + (x0 - destX), srcY + (y0 - destY), NativeMethods.SRCCOPY | NativeMethods.CAPTUREBLT);
-            NativeMethods.GdiFlush();
-            NativeMethods.SelectObject(memDc, old);
-            if (!copied) return false;
-
-            int rowBytes = copyW * 4;
-            for (int row = 0; row < copyH; row++)
-            {
-                Marshal.Copy(bits + row * rowBytes, dest, ((y0 + row) * destWidth + x0) * 4, rowBytes);
-            }
+            using var surface = new ScreenSurface(copyW, copyH);
+            if (!surface.CopyFromScreen(srcX + (x0 - destX), srcY + (y0 - destY))) return false;
+            surface.CopyTo(dest, destWidth, x0, y0);
             return true;
         }
-        finally
+        catch (InvalidOperationException)
         {
-            if (dib != 0) NativeMethods.DeleteObject(dib);
-            if (memDc != 0) NativeMethods.DeleteDC(memDc);
-            NativeMethods.ReleaseDC(0, screenDc);
+            // The bitmap for the copy could not be created.
+            return false;
         }
     }
 }
