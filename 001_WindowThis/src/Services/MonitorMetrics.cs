@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using WindowThis.Interop;
+using WindowThis.Models;
 
 namespace WindowThis.Services;
 
@@ -12,31 +13,33 @@ public static class MonitorMetrics
     /// <summary>Counts every monitor; the largest is the one with the biggest area.</summary>
     public static DesktopMetrics GetDesktopMetrics()
     {
-        var count = 0;
-        var largestWidth = 0;
-        var largestHeight = 0;
-        long largestArea = 0;
+        var monitors = MonitorBounds();
+        var largest = monitors.MaxBy(m => (long)(m.Right - m.Left) * (m.Bottom - m.Top));
+        return new DesktopMetrics(monitors.Count, largest.Right - largest.Left, largest.Bottom - largest.Top);
+    }
 
+    /// <summary>The bounds of every monitor, in physical pixels.</summary>
+    public static List<NativeMethods.RECT> MonitorBounds()
+    {
+        var monitors = new List<NativeMethods.RECT>();
         NativeMethods.EnumDisplayMonitors(0, 0, (hMonitor, _, _, _) =>
         {
-            count++;
             var info = new NativeMethods.MONITORINFO { cbSize = Marshal.SizeOf<NativeMethods.MONITORINFO>() };
             if (NativeMethods.GetMonitorInfoW(hMonitor, ref info))
-            {
-                var width = info.rcMonitor.Right - info.rcMonitor.Left;
-                var height = info.rcMonitor.Bottom - info.rcMonitor.Top;
-                var area = (long)width * height;
-                if (area > largestArea)
-                {
-                    largestArea = area;
-                    largestWidth = width;
-                    largestHeight = height;
-                }
-            }
-
+                monitors.Add(info.rcMonitor);
             return true;
         }, 0);
+        return monitors;
+    }
 
-        return new DesktopMetrics(count, largestWidth, largestHeight);
+    /// <summary>The monitor nearest to the region (holding most of it) and its bounds.</summary>
+    public static bool TryGetMonitorOf(CaptureRegion region, out nint monitor, out NativeMethods.RECT bounds)
+    {
+        var rect = new NativeMethods.RECT { Left = region.X, Top = region.Y, Right = region.Right, Bottom = region.Bottom };
+        monitor = NativeMethods.MonitorFromRect(ref rect, NativeMethods.MONITOR_DEFAULTTONEAREST);
+        var info = new NativeMethods.MONITORINFO { cbSize = Marshal.SizeOf<NativeMethods.MONITORINFO>() };
+        var found = monitor != 0 && NativeMethods.GetMonitorInfoW(monitor, ref info);
+        bounds = info.rcMonitor;
+        return found;
     }
 }

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows;
 using WindowThis.Core;
 using WindowThis.Interop;
@@ -107,7 +106,7 @@ public static class SavedViewOperations
 
     private static async Task<OutputWindow?> OpenAreaAsync(AreaSpec area)
     {
-        var decision = AreaRelocation.Decide(area, MonitorBounds());
+        var decision = AreaRelocation.Decide(area, MonitorMetrics.MonitorBounds().Select(ToPhysical).ToList());
         var region = CaptureRegionMapping.FromPhysical(decision.Region);
         if (decision.Outcome != AreaRelocateOutcome.Original)
         {
@@ -149,11 +148,8 @@ public static class SavedViewOperations
     private static AreaSpec AreaOf(OutputWindow output)
     {
         var region = output.Region;
-        var rect = new NativeMethods.RECT { Left = region.X, Top = region.Y, Right = region.Right, Bottom = region.Bottom };
-        var monitor = NativeMethods.MonitorFromRect(ref rect, NativeMethods.MONITOR_DEFAULTTONEAREST);
-        var info = new NativeMethods.MONITORINFO { cbSize = Marshal.SizeOf<NativeMethods.MONITORINFO>() };
-        var bounds = NativeMethods.GetMonitorInfoW(monitor, ref info)
-            ? ToPhysical(info.rcMonitor)
+        var bounds = MonitorMetrics.TryGetMonitorOf(region, out _, out var monitor)
+            ? ToPhysical(monitor)
             : CaptureRegionMapping.ToPhysical(region);
         return new AreaSpec(CaptureRegionMapping.ToPhysical(region), bounds);
     }
@@ -169,19 +165,6 @@ public static class SavedViewOperations
             matchWindowTitles,
             output.Region.Width,
             output.Region.Height);
-    }
-
-    private static List<PhysicalRegion> MonitorBounds()
-    {
-        var monitors = new List<PhysicalRegion>();
-        NativeMethods.EnumDisplayMonitors(0, 0, (hMonitor, _, _, _) =>
-        {
-            var info = new NativeMethods.MONITORINFO { cbSize = Marshal.SizeOf<NativeMethods.MONITORINFO>() };
-            if (NativeMethods.GetMonitorInfoW(hMonitor, ref info))
-                monitors.Add(ToPhysical(info.rcMonitor));
-            return true;
-        }, 0);
-        return monitors;
     }
 
     private static PhysicalRegion ToPhysical(NativeMethods.RECT r) =>
