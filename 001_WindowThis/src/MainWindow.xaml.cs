@@ -76,7 +76,7 @@ public partial class MainWindow : Window
         SavedViewOperations.Changed += RebuildSavedViews;
         RebuildSavedViews();
 
-        // The edition may change from a background licence check, so the refresh runs on the UI thread.
+        // The edition may change from a background license check, so the refresh runs on the UI thread.
         EntitlementService.Instance.Changed += () => Dispatcher.BeginInvoke(RefreshEdition);
         RefreshEdition();
         LoadSettingsPage();
@@ -201,7 +201,7 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>Edition chip, trial days, upgrade button, info bars, licence and the hotkey lock.</summary>
+    /// <summary>Edition chip, trial days, upgrade button, info bars, license and the hotkey lock.</summary>
     private void RefreshEdition()
     {
         var edition = EntitlementService.Instance.Edition;

@@ -5,20 +5,13 @@ using System.Text.Json;
 namespace WindowThis.Core;
 
 /// <summary>
-/// <see cref="ILicenseProvider"/> over Lemon Squeezy's licence API: form-encoded POSTs to
+/// <see cref="ILicenseProvider"/> over Lemon Squeezy's license API: form-encoded POSTs to
 /// v1/licenses/activate, validate and deactivate, answered with JSON. A key counts only when the
 /// provider accepts it and its product and variant resolve in <see cref="LicensingConfig.Default"/>.
 /// </summary>
 public sealed class LemonSqueezyLicenseProvider : ILicenseProvider
 {
     public static readonly Uri DefaultBaseAddress = new("https://api.lemonsqueezy.com/");
-
-    private const string NetworkErrorMessage =
-        "Could not reach the license server. Check your internet connection and try again.";
-    private const string InvalidKeyMessage =
-        "This license key was not found. Check the key and try again.";
-    private const string WrongProductMessage =
-        "This license key is not for WindowThis Pro or Business.";
 
     private static readonly HttpClient SharedClient = new() { Timeout = TimeSpan.FromSeconds(20) };
 
@@ -42,7 +35,7 @@ public sealed class LemonSqueezyLicenseProvider : ILicenseProvider
             cancellationToken).ConfigureAwait(false);
 
         if (answer is null)
-            return new ActivationResult.Failure(ActivationFailureKind.NetworkError, NetworkErrorMessage);
+            return new ActivationResult.Failure(ActivationFailureKind.NetworkError, LicensingMessages.NetworkError);
 
         if (!answer.Succeeded("activated"))
             return RefusedActivation(answer);
@@ -54,11 +47,18 @@ public sealed class LemonSqueezyLicenseProvider : ILicenseProvider
             || ReadLong(meta, "product_id") is not { } productId
             || ReadLong(meta, "variant_id") is not { } variantId)
         {
-            return new ActivationResult.Failure(ActivationFailureKind.NetworkError, NetworkErrorMessage);
+            return new ActivationResult.Failure(ActivationFailureKind.NetworkError, LicensingMessages.NetworkError);
         }
 
         if (!LicensingConfig.Default.TryResolve(productId, variantId, out var edition, out var kind))
-            return new ActivationResult.Failure(ActivationFailureKind.Rejected, WrongProductMessage);
+        {
+            // Frees the instance just created, so a key that does not count takes up no slot.
+            await PostAsync(
+                "v1/licenses/deactivate",
+                new() { ["license_key"] = licenseKey, ["instance_id"] = instanceId },
+                cancellationToken).ConfigureAwait(false);
+            return new ActivationResult.Failure(ActivationFailureKind.Rejected, LicensingMessages.WrongProduct);
+        }
 
         return new ActivationResult.Success(new StoredActivation(
             licenseKey,
@@ -81,7 +81,7 @@ public sealed class LemonSqueezyLicenseProvider : ILicenseProvider
             cancellationToken).ConfigureAwait(false);
 
         if (answer is null)
-            return new ValidationResult.NetworkError(NetworkErrorMessage);
+            return new ValidationResult.NetworkError(LicensingMessages.NetworkError);
 
         return answer.Succeeded("valid")
             ? new ValidationResult.Valid(stored with { LastValidatedUtc = DateTimeOffset.UtcNow })
@@ -98,7 +98,7 @@ public sealed class LemonSqueezyLicenseProvider : ILicenseProvider
             cancellationToken).ConfigureAwait(false);
 
         if (answer is null)
-            return new DeactivationResult.Failure(NetworkErrorMessage);
+            return new DeactivationResult.Failure(LicensingMessages.NetworkError);
 
         return answer.Succeeded("deactivated")
             ? new DeactivationResult.Success()
@@ -115,7 +115,7 @@ public sealed class LemonSqueezyLicenseProvider : ILicenseProvider
         if (answer.Status == HttpStatusCode.NotFound
             || error?.Contains("not found", StringComparison.OrdinalIgnoreCase) == true)
         {
-            return new(ActivationFailureKind.InvalidKey, InvalidKeyMessage);
+            return new(ActivationFailureKind.InvalidKey, LicensingMessages.InvalidKey);
         }
 
         if (error?.Contains("activation limit", StringComparison.OrdinalIgnoreCase) == true)

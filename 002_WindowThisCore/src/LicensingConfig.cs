@@ -1,8 +1,8 @@
 namespace WindowThis.Core;
 
 /// <summary>
-/// The store's product and variant ids and the edition and licence kind each pair sells.
-/// A licence counts only when the provider accepts its key AND its ids resolve here.
+/// The store's product and variant ids and the edition and license kind each pair sells.
+/// A license counts only when the provider accepts its key AND its ids resolve here.
 /// </summary>
 public sealed class LicensingConfig
 {
@@ -38,7 +38,7 @@ public sealed class LicensingConfig
     ]);
 
     /// <summary>
-    /// Finds the edition and licence kind of a product and variant pair. Ids that are not positive
+    /// Finds the edition and license kind of a product and variant pair. Ids that are not positive
     /// never resolve, so an unset entry matches nothing.
     /// </summary>
     public bool TryResolve(long productId, long variantId, out Edition edition, out LicenseKind kind)

@@ -28,6 +28,15 @@ public static class LicensingMessages
     /// </summary>
     public const string ActivationLimitReached =
         "All activations for this license are currently in use. Deactivate the application on another computer or contact support for assistance.";
+
+    public const string NetworkError =
+        "Could not reach the license server. Check your internet connection and try again.";
+
+    public const string InvalidKey =
+        "This license key was not found. Check the key and try again.";
+
+    public const string WrongProduct =
+        "This license key is not for WindowThis Pro or Business.";
 }
 
 /// <summary>Outcome of activating a license key.</summary>

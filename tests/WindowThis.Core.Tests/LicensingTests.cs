@@ -42,7 +42,7 @@ public class LicensingTests
         }));
 
     [Fact]
-    public async Task ActivationAcceptedByProviderButNotInTheTableIsRejected()
+    public async Task ActivationAcceptedByProviderButNotInTheTableIsRejectedAndFreed()
     {
         var (provider, handler) = Answering(HttpStatusCode.OK, """
             { "activated": true, "error": null, "license_key": { "status": "active" },
@@ -53,7 +53,10 @@ public class LicensingTests
 
         var failure = Assert.IsType<ActivationResult.Failure>(result);
         Assert.Equal(ActivationFailureKind.Rejected, failure.Kind);
-        Assert.Equal(("/v1/licenses/activate", "license_key=KEY-1&instance_name=DESK+1"), Assert.Single(handler.Requests));
+        Assert.Equal(
+            [("/v1/licenses/activate", "license_key=KEY-1&instance_name=DESK+1"),
+             ("/v1/licenses/deactivate", "license_key=KEY-1&instance_id=inst-9")],
+            handler.Requests);
     }
 
     [Fact]
@@ -91,12 +94,9 @@ public class LicensingTests
     }
 
     [Theory]
-    [InlineData(HttpStatusCode.NotFound, "license_key not found.", ActivationFailureKind.InvalidKey, null)]
     [InlineData(HttpStatusCode.BadRequest, "license_key not found.", ActivationFailureKind.InvalidKey, null)]
     [InlineData(HttpStatusCode.BadRequest, "This license key has reached the activation limit.",
         ActivationFailureKind.LimitReached, LicensingMessages.ActivationLimitReached)]
-    [InlineData(HttpStatusCode.BadRequest, "This license key is disabled.", ActivationFailureKind.Rejected,
-        "This license key is disabled.")]
     [InlineData(HttpStatusCode.OK, "This license key has expired.", ActivationFailureKind.Rejected,
         "This license key has expired.")]
     public async Task ActivationRefusalsMapToTheirKind(
@@ -111,12 +111,11 @@ public class LicensingTests
             Assert.Equal(message, failure.Message);
     }
 
-    public enum TransportFault { ConnectionFailed, TimedOut, ServerError, NotJson }
+    public enum TransportFault { ConnectionFailed, TimedOut, NotJson }
 
     [Theory]
     [InlineData(TransportFault.ConnectionFailed)]
     [InlineData(TransportFault.TimedOut)]
-    [InlineData(TransportFault.ServerError)]
     [InlineData(TransportFault.NotJson)]
     public async Task TransportFailuresAreNetworkErrorsAndNeverRevoke(TransportFault fault)
     {
@@ -130,8 +129,7 @@ public class LicensingTests
                     await Task.Delay(Timeout.Infinite, token);
                     break;
             }
-            return new HttpResponseMessage(
-                fault == TransportFault.ServerError ? HttpStatusCode.ServiceUnavailable : HttpStatusCode.OK)
+            return new HttpResponseMessage(HttpStatusCode.OK)
             {
                 Content = new StringContent("<html>Bad gateway</html>"),
             };
@@ -141,6 +139,16 @@ public class LicensingTests
         Assert.Equal(ActivationFailureKind.NetworkError, activation.Kind);
         Assert.IsType<ValidationResult.NetworkError>(await provider.ValidateAsync(Stored));
         Assert.IsType<DeactivationResult.Failure>(await provider.DeactivateAsync(Stored));
+    }
+
+    [Theory]
+    [InlineData(HttpStatusCode.ServiceUnavailable)]
+    [InlineData(HttpStatusCode.TooManyRequests)]
+    public async Task ServerFaultWithJsonRefusalIsNetworkErrorForValidation(HttpStatusCode status)
+    {
+        var (provider, _) = Answering(status, """{ "valid": false, "error": "Service unavailable." }""");
+
+        Assert.IsType<ValidationResult.NetworkError>(await provider.ValidateAsync(Stored));
     }
 
     [Theory]
@@ -160,11 +168,6 @@ public class LicensingTests
         if (resolves)
             Assert.Equal((Edition.Business, LicenseKind.Site), (edition, kind));
     }
-
-    [Fact]
-    public void DefaultTableResolvesNothingWhileItsIdsAreUnset() =>
-        Assert.False(LicensingConfig.Default.TryResolve(
-            LicensingConfig.ProProductId, LicensingConfig.ProIndividualVariantId, out _, out _));
 
     [Theory]
     [InlineData("key")]

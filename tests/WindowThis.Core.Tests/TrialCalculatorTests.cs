@@ -27,4 +27,8 @@ public class TrialCalculatorTests
         var lastSeen = Anchor.AddDays(15);
         Assert.IsType<TrialState.Expired>(TrialCalculator.Calculate(Anchor.AddDays(2), Anchor, lastSeen));
     }
+
+    [Fact]
+    public void HighWaterMarkBehindTheClockDoesNotHoldTheTrialOpen() =>
+        Assert.IsType<TrialState.Expired>(TrialCalculator.Calculate(Anchor.AddDays(20), Anchor, Anchor.AddDays(1)));
 }

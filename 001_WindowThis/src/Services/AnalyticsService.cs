@@ -144,7 +144,7 @@ public sealed class AnalyticsService
 
         try
         {
-            await Task.WhenAll(snapshot).WaitAsync(timeout);
+            await Task.WhenAll(snapshot).WaitAsync(timeout).ConfigureAwait(false);
         }
         catch (TimeoutException ex)
         {
@@ -189,7 +189,7 @@ public sealed class AnalyticsService
     {
         try
         {
-            await _client.CaptureAsync(eventName, properties);
+            await _client.CaptureAsync(eventName, properties).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

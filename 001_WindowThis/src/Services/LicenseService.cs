@@ -6,7 +6,7 @@ using WindowThis.Core;
 namespace WindowThis.Services;
 
 /// <summary>
-/// Activates, deactivates and re-validates this computer's licence through the provider, keeps
+/// Activates, deactivates and re-validates this computer's license through the provider, keeps
 /// <see cref="ActivationStore"/> in step and refreshes the edition.
 /// </summary>
 public sealed class LicenseService
@@ -71,7 +71,7 @@ public sealed class LicenseService
 
     /// <summary>
     /// Re-validates the activation once its last validation is older than
-    /// <see cref="ValidationInterval"/>. A network error keeps it; a refusal clears it.
+    /// <see cref="ValidationInterval"/> or lies in the future. A network error keeps it; a refusal clears it.
     /// Never throws: startup does not wait for it.
     /// </summary>
     public async Task RunStartupValidationIfDueAsync()
@@ -79,7 +79,9 @@ public sealed class LicenseService
         try
         {
             var current = ActivationStore.Instance.Current;
-            if (current is null || DateTimeOffset.UtcNow - current.LastValidatedUtc < ValidationInterval)
+            var sinceValidated = DateTimeOffset.UtcNow - current?.LastValidatedUtc;
+            // A last validation ahead of the clock counts as due.
+            if (current is null || (sinceValidated >= TimeSpan.Zero && sinceValidated < ValidationInterval))
             {
                 return;
             }
