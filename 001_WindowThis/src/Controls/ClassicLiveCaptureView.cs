@@ -39,6 +39,7 @@ public sealed class ClassicLiveCaptureView : Image, ILiveCaptureView
     /// time.
     /// </summary>
     private int _uiPending;
+    private readonly FrameRateLog _frameRateLog = new("Classic");
 
     public Image AsImage => this;
 
@@ -235,6 +236,7 @@ public sealed class ClassicLiveCaptureView : Image, ILiveCaptureView
 
         (_displayBitmap, _uploadBitmap) = (_uploadBitmap, _displayBitmap);
         Source = _displayBitmap;
+        _frameRateLog.FrameShown();
         // Cleared last, so a frame produced during this upload queues another one.
         Interlocked.Exchange(ref _uiPending, 0);
     }

@@ -56,10 +56,25 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
     /// time, however fast frames are captured.
     /// </summary>
     private int _uiPending;
+    private readonly FrameRateLog _frameRateLog = new("Direct");
 
     public Image AsImage => this;
 
-    public bool IncludeCursor { get; set; }
+    private bool _includeCursor;
+
+    /// <summary>Passed to every capture session, running ones included.</summary>
+    public bool IncludeCursor
+    {
+        get => _includeCursor;
+        set
+        {
+            _includeCursor = value;
+            foreach (var (_, _, _, pipe) in _windowPipes)
+                pipe.IncludeCursor = value;
+            if (_regionPipeline != null)
+                _regionPipeline.IncludeCursor = value;
+        }
+    }
 
     public int Fps { get; set; } = 30;
 
@@ -288,7 +303,7 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
                 // compositing.
                 if (w < 8 || h < 8) continue;
 
-                var pipe = new WgcOutputPipeline(w, h);
+                var pipe = new WgcOutputPipeline(w, h) { IncludeCursor = IncludeCursor };
                 pipe.BeginWindow(hwnd);
                 _windowPipes.Add((hwnd, w, h, pipe));
             }
@@ -300,7 +315,7 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
     private void RebuildRegionPipeline()
     {
         _regionPipeline?.Dispose();
-        _regionPipeline = new WgcOutputPipeline(_region.Width, _region.Height);
+        _regionPipeline = new WgcOutputPipeline(_region.Width, _region.Height) { IncludeCursor = IncludeCursor };
         _regionPipeline.BeginMonitorRegion(_region);
     }
 
@@ -496,7 +511,7 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
             if (nw < 8 || nh < 8 || (nw == w && nh == h)) continue;
 
             pipe.Dispose();
-            var fresh = new WgcOutputPipeline(nw, nh);
+            var fresh = new WgcOutputPipeline(nw, nh) { IncludeCursor = IncludeCursor };
             fresh.BeginWindow(hwnd);
             _lastGoodWgcByHwnd.Remove(hwnd.ToInt64());
             _windowPipes[i] = (hwnd, nw, nh, fresh);
@@ -740,6 +755,7 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
 
         (_displayBitmap, _uploadBitmap) = (_uploadBitmap!, _displayBitmap!);
         Source = _displayBitmap;
+        _frameRateLog.FrameShown();
         // Cleared last, so a frame produced during this upload queues another one.
         Interlocked.Exchange(ref _uiPending, 0);
     }

@@ -9,8 +9,6 @@ namespace WindowThis.Interop;
 public static partial class NativeMethods
 {
     // Window styles and relations.
-    public const int GWL_STYLE = -16;
-    public const int WS_CHILD = 0x40000000;
     public const int WS_EX_APPWINDOW = 0x00040000;
     public const uint GA_PARENT = 1;
 

@@ -10,11 +10,14 @@ public sealed record DesktopMetrics(int MonitorCount, int LargestWidth, int Larg
 /// <summary>Reads the desktop's monitor layout.</summary>
 public static class MonitorMetrics
 {
-    /// <summary>Counts every monitor; the largest is the one with the biggest area.</summary>
+    /// <summary>
+    /// Counts every monitor; the largest is the one with the biggest area. All zeros when no monitor
+    /// can be read.
+    /// </summary>
     public static DesktopMetrics GetDesktopMetrics()
     {
         var monitors = MonitorBounds();
-        var largest = monitors.MaxBy(m => (long)(m.Right - m.Left) * (m.Bottom - m.Top));
+        var largest = monitors.DefaultIfEmpty().MaxBy(m => (long)(m.Right - m.Left) * (m.Bottom - m.Top));
         return new DesktopMetrics(monitors.Count, largest.Right - largest.Left, largest.Bottom - largest.Top);
     }
 

@@ -15,17 +15,8 @@ public static class ViewSizeMeasurer
     /// </summary>
     public static ViewSize Measure(CaptureRegion region)
     {
-        var rect = new NativeMethods.RECT
-        {
-            Left = region.X,
-            Top = region.Y,
-            Right = region.Right,
-            Bottom = region.Bottom,
-        };
-        var monitor = NativeMethods.MonitorFromRect(ref rect, NativeMethods.MONITOR_DEFAULTTONEAREST);
-
         var dpi = BaseDpi;
-        if (monitor != 0
+        if (MonitorMetrics.TryGetMonitorOf(region, out var monitor, out _)
             && NativeMethods.GetDpiForMonitor(monitor, NativeMethods.MDT_EFFECTIVE_DPI, out var dpiX, out _) == 0
             && dpiX > 0)
         {

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using WindowThis.Core;
 using WindowThis.Interop;
+using WindowThis.Models;
 
 namespace WindowThis.Services;
 
@@ -146,20 +147,15 @@ public static class WindowEnumerator
         nint hwnd, NativeMethods.RECT popup, IReadOnlyList<NativeMethods.RECT> tracked)
     {
         if (!IsNearAny(popup, tracked)) return false;
-        var monitor = NativeMethods.MonitorFromWindow(hwnd, NativeMethods.MONITOR_DEFAULTTONEAREST);
-        var info = new NativeMethods.MONITORINFO
-        {
-            cbSize = System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.MONITORINFO>()
-        };
-        if (!NativeMethods.GetMonitorInfoW(monitor, ref info)) return true;
-        var m = info.rcMonitor;
+        var region = new CaptureRegion(popup.Left, popup.Top, popup.Right - popup.Left, popup.Bottom - popup.Top);
+        if (!MonitorMetrics.TryGetMonitorOf(region, out _, out var m)) return true;
         return popup.Right - popup.Left < m.Right - m.Left || popup.Bottom - popup.Top < m.Bottom - m.Top;
     }
 
     /// <summary>
-    /// Shown menus, drop-down lists and tooltips that belong to the composite windows (by owner
-    /// or parent, or by lying on or beside them), back to front, to paste from the desktop over
-    /// the window layers.
+    /// Shown menus, drop-down lists, tooltips and dialogs that belong to the composite windows (by
+    /// owner or parent, or, except dialogs, by lying on or beside them), back to front, to paste
+    /// from the desktop over the window layers.
     /// </summary>
     public static IReadOnlyList<nint> FindLiveCapturePopups(IReadOnlyList<nint> composite)
     {
@@ -175,7 +171,7 @@ public static class WindowEnumerator
         foreach (var hwnd in ListTopLevelTopDown())
         {
             if (composite.Contains(hwnd) || !IsShown(hwnd)) continue;
-            if (!PopupClasses.Contains(GetClassName(hwnd))) continue;
+            if (!IsMenuOrDialogClass(hwnd)) continue;
             if (!TryGetOwnedPopupBounds(hwnd, out var popup)) continue;
             if (!IsLinkedTo(hwnd, composite) && !IsSystemPopupNearTracked(hwnd, popup, anchors)) continue;
             if (IsOwnedPopupForCapture(hwnd, popup, anchors))
