@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -61,6 +60,13 @@ public partial class MainWindow : Window
             if (IsVisible) AnalyticsService.Instance.TrackScreenView(_page);
         };
         PreviewKeyDown += OnPreviewKeyDown;
+        // The window holds the keyboard focus while a hotkey is recorded; focus moving on ends the recording.
+        IsKeyboardFocusedChanged += (_, _) =>
+        {
+            if (IsKeyboardFocused || _recording is null) return;
+            _recording = null;
+            RefreshHotkeyRows();
+        };
         // A capture records its mode after the panel lost focus, so the badge is read again on return.
         Activated += (_, _) => RefreshLastUsedBadge();
 
@@ -124,8 +130,6 @@ public partial class MainWindow : Window
         Settings.MainHeight = bounds.Height;
     }
 
-    // ---- Sidebar and pages ----
-
     private void SelectPage(string page)
     {
         var pages = new Dictionary<string, (FrameworkElement Panel, Button Nav)>
@@ -142,8 +146,7 @@ public partial class MainWindow : Window
         foreach (var (name, (panel, nav)) in pages)
         {
             panel.Visibility = name == page ? Visibility.Visible : Visibility.Collapsed;
-            if (name == page) nav.SetResourceReference(BackgroundProperty, "NavSelectedBrush");
-            else nav.ClearValue(BackgroundProperty);
+            Selector.SetIsSelected(nav, name == page);
         }
 
         if (page == "Settings") LoadSettingsPage();
@@ -153,6 +156,8 @@ public partial class MainWindow : Window
     private void Nav_Click(object sender, RoutedEventArgs e) => SelectPage((string)((Button)sender).Tag);
 
     private void Help_Click(object sender, RoutedEventArgs e) => HelpService.Show(this);
+
+    private void SettingsHelp_Click(object sender, RoutedEventArgs e) => HelpService.Show(this, "settings");
 
     private void EditionChip_Click(object sender, RoutedEventArgs e) => SelectPage("Settings");
 
@@ -188,6 +193,8 @@ public partial class MainWindow : Window
             if (held.HasFlag(ModifierKeys.Control)) modifiers |= NativeMethods.MOD_CONTROL;
             if (held.HasFlag(ModifierKeys.Shift)) modifiers |= NativeMethods.MOD_SHIFT;
             if (held.HasFlag(ModifierKeys.Windows)) modifiers |= NativeMethods.MOD_WIN;
+            // A key without a modifier would be taken from every other program; wait for a combination.
+            if (modifiers == 0) return;
             _recording = null;
             Settings.Hotkeys[action] = new HotkeyBinding(modifiers, (uint)KeyInterop.VirtualKeyFromKey(key));
             SaveHotkeys();
@@ -236,9 +243,9 @@ public partial class MainWindow : Window
         _ => string.Format(Strings.Sidebar_TrialDaysRemaining, days),
     };
 
-    // ---- Capture page ----
-
     private void SelectArea_Click(object sender, RoutedEventArgs e) => _ = WindowCoordinator.Instance.SelectAreaAsync();
+
+    private void CaptureNewWindow_Click(object sender, RoutedEventArgs e) => _ = WindowCoordinator.Instance.StartPreferredAsync();
 
     private void PickWindows_Click(object sender, RoutedEventArgs e) => _ = WindowCoordinator.Instance.PickWindowsAsync();
 
@@ -247,8 +254,6 @@ public partial class MainWindow : Window
         AreaLastUsedBadge.Visibility = Settings.LastUsedMode == UsageCaptureMode.Area ? Visibility.Visible : Visibility.Collapsed;
         WindowsLastUsedBadge.Visibility = Settings.LastUsedMode == UsageCaptureMode.Windows ? Visibility.Visible : Visibility.Collapsed;
     }
-
-    // ---- Windows page ----
 
     /// <summary>Adds a card for each new output and detaches the cards of closed ones.</summary>
     private void SyncOutputs()
@@ -304,9 +309,7 @@ public partial class MainWindow : Window
         var item = ItemOf(sender);
         if (e.Key == Key.Enter)
         {
-            // Editing ends first so the name change raised by Rename refreshes the card.
-            item.IsEditing = false;
-            item.Window.Rename(((TextBox)sender).Text);
+            CommitRename(sender);
             e.Handled = true;
         }
         else if (e.Key == Key.Escape)
@@ -314,6 +317,20 @@ public partial class MainWindow : Window
             item.IsEditing = false;
             e.Handled = true;
         }
+    }
+
+    /// <summary>Leaving the box commits, as Enter does; after Enter or Esc editing has already ended.</summary>
+    private void RenameBox_LostFocus(object sender, RoutedEventArgs e)
+    {
+        if (ItemOf(sender).IsEditing) CommitRename(sender);
+    }
+
+    private static void CommitRename(object sender)
+    {
+        var item = ItemOf(sender);
+        // Editing ends first so the name change raised by Rename refreshes the card.
+        item.IsEditing = false;
+        item.Window.Rename(((TextBox)sender).Text);
     }
 
     private void KeepOnTop_Click(object sender, RoutedEventArgs e)
@@ -345,7 +362,7 @@ public partial class MainWindow : Window
         menu.Items.Add(new Separator { Style = (Style)FindResource("TrayMenuSeparator") });
         menu.Items.Add(MenuEntry(Strings.Action_RecaptureArea, () => _ = WindowCoordinator.Instance.RecaptureAreaAsync(output)));
         menu.Items.Add(MenuEntry(Strings.Action_ChangeCombinedWindows, () => _ = WindowCoordinator.Instance.ChangeCombinedWindowsAsync(output)));
-        menu.Items.Add(output.SavedViewId is null
+        menu.Items.Add(SavedViewOperations.Views.All(v => v.Id != output.SavedViewId)
             ? MenuEntry(Strings.Action_SaveAsView, () => SavedViewOperations.SaveAsNew(output))
             : MenuEntry(Strings.Action_UpdateSavedView, () => SavedViewOperations.UpdateFromOutput(output)));
         menu.Items.Add(new Separator { Style = (Style)FindResource("TrayMenuSeparator") });
@@ -389,8 +406,6 @@ public partial class MainWindow : Window
     private void RenameSavedView_Click(object sender, RoutedEventArgs e) => SavedViewOperations.Rename(SavedViewIdOf(sender));
 
     private void DeleteSavedView_Click(object sender, RoutedEventArgs e) => SavedViewOperations.Delete(SavedViewIdOf(sender));
-
-    // ---- Settings page ----
 
     private void LoadSettingsPage()
     {
@@ -486,8 +501,6 @@ public partial class MainWindow : Window
 
     private void PrivacyPolicy_Click(object sender, RoutedEventArgs e) => OpenLink(AnalyticsConfig.PostHogPrivacyUrl);
 
-    // ---- Hotkeys ----
-
     private static string ActionName(HotkeyAction action) => action switch
     {
         HotkeyAction.StartCapture => Strings.HotkeyAction_StartCapture,
@@ -560,8 +573,6 @@ public partial class MainWindow : Window
         RefreshHotkeyStatus();
     }
 
-    // ---- Licence ----
-
     private void RefreshLicense()
     {
         var edition = EntitlementService.Instance.Edition;
@@ -615,9 +626,7 @@ public partial class MainWindow : Window
 
     private void ContactSales_Click(object sender, RoutedEventArgs e) => OpenLink(SalesMailto);
 
-    // ---- About page ----
-
     private void Website_Click(object sender, RoutedEventArgs e) => OpenLink(WebsiteUrl);
 
-    private static void OpenLink(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+    private static void OpenLink(string url) => FreeLimitGate.OpenLink(url);
 }

@@ -14,9 +14,9 @@ public static class CompositionMatching
     /// <summary>
     /// A matcher fits a candidate by process name (ignoring case), window class when the matcher
     /// has one, and, only when <paramref name="matchWindowTitles"/>, the title through
-    /// <see cref="WindowTitlePattern.Matches"/>. Among the fitting candidates in z-order the
-    /// matcher takes its Ordinal-th one, or the first one still free when that is missing or
-    /// already taken; each candidate serves one matcher at most.
+    /// <see cref="WindowTitlePattern.Matches"/>. The matcher takes the Ordinal-th candidate in
+    /// z-order of its app (as <see cref="ToMatchers"/> counts it) when that one fits and is free,
+    /// else the first fitting candidate still free; each candidate serves one matcher at most.
     /// </summary>
     public static CompositionMatch Match(
         IReadOnlyList<WindowMatcher> matchers,
@@ -29,10 +29,11 @@ public static class CompositionMatching
         var missing = new List<WindowMatcher>();
         foreach (var matcher in matchers)
         {
-            var fitting = ordered.Where(c => Fits(matcher, c, matchWindowTitles)).ToList();
-            var pick = matcher.Ordinal >= 0 && matcher.Ordinal < fitting.Count && !used.Contains(fitting[matcher.Ordinal].Handle)
-                ? fitting[matcher.Ordinal]
-                : fitting.FirstOrDefault(c => !used.Contains(c.Handle));
+            var sameApp = ordered.Where(c => Fits(matcher, c, false)).ToList();
+            var pick = matcher.Ordinal >= 0 && matcher.Ordinal < sameApp.Count && !used.Contains(sameApp[matcher.Ordinal].Handle)
+                && Fits(matcher, sameApp[matcher.Ordinal], matchWindowTitles)
+                ? sameApp[matcher.Ordinal]
+                : sameApp.FirstOrDefault(c => !used.Contains(c.Handle) && Fits(matcher, c, matchWindowTitles));
             if (pick is null)
             {
                 missing.Add(matcher);

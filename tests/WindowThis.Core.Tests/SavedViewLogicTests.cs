@@ -92,6 +92,16 @@ public class SavedViewLogicTests
         Assert.Equal(new nint[] { 30, 20 }, CompositionMatching.Match(matchers, candidates, false).Found);
     }
 
+    [Fact]
+    public void DuplicateTitleOpensTheSavedWindow()
+    {
+        var all = new[] { C(1, "editor", "x.txt", 0), C(2, "editor", "Untitled", 1), C(3, "editor", "Untitled", 2) };
+
+        var matchers = CompositionMatching.ToMatchers([all[2]], all);
+
+        Assert.Equal(new nint[] { 3 }, CompositionMatching.Match(matchers, all, true).Found);
+    }
+
     [Theory]
     [InlineData("Report [draft]")]
     [InlineData("Notepad?")]

@@ -49,15 +49,18 @@ public static class FreeLimitGate
     }
 
     /// <summary>Opens the purchase page in the default browser.</summary>
-    public static void OpenPurchasePage()
+    public static void OpenPurchasePage() => OpenLink(PurchaseUrl);
+
+    /// <summary>Opens a web or mailto link in its default program; a failure is logged, not raised.</summary>
+    public static void OpenLink(string url)
     {
         try
         {
-            Process.Start(new ProcessStartInfo(PurchaseUrl) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
         catch (Exception ex)
         {
-            ErrorLog.Write("Failed to open the purchase page", ex);
+            ErrorLog.Write($"Failed to open {url}", ex);
         }
     }
 

@@ -13,9 +13,10 @@ public static class HelpService
     /// <summary>
     /// Restores and activates the open help window, or opens a new one. It is owned by
     /// <paramref name="owner"/> only while that window is on screen: an owner must already have
-    /// been shown, and a minimized owner would keep the help window hidden with it.
+    /// been shown, and a minimized owner would keep the help window hidden with it. A new window
+    /// opens on <paramref name="topicId"/> when given.
     /// </summary>
-    public static void Show(Window? owner)
+    public static void Show(Window? owner, string? topicId = null)
     {
         if (_window is not null)
         {
@@ -27,7 +28,7 @@ public static class HelpService
             return;
         }
 
-        var window = new HelpWindow();
+        var window = new HelpWindow(topicId);
         if (owner is { IsLoaded: true, IsVisible: true } && owner.WindowState != WindowState.Minimized)
         {
             window.Owner = owner;

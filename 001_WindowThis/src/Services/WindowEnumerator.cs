@@ -47,13 +47,16 @@ public static class WindowEnumerator
         NativeMethods.DwmGetWindowAttribute(hwnd, NativeMethods.DWMWA_CLOAKED, out int cloaked, sizeof(int)) == 0
         && cloaked != 0;
 
+    /// <summary>A shown application window of another process that can be picked for Combine Windows.</summary>
+    public static bool IsPickable(nint hwnd) => IsShown(hwnd) && IsAppWindow(hwnd);
+
     /// <summary>
-    /// A shown application window of another process that can be picked for Combine Windows:
-    /// not a tool window, not owned unless it is an app window, not empty, not the shell.
+    /// A visible (perhaps minimized or cloaked) top-level window of another process: not a tool
+    /// window, not owned unless it is an app window, not empty, not the shell.
     /// </summary>
-    public static bool IsPickable(nint hwnd)
+    private static bool IsAppWindow(nint hwnd)
     {
-        if (!IsShown(hwnd) || !IsTopLevel(hwnd) || IsOwnProcess(hwnd)) return false;
+        if (!NativeMethods.IsWindowVisible(hwnd) || !IsTopLevel(hwnd) || IsOwnProcess(hwnd)) return false;
         int exStyle = NativeMethods.GetWindowLong(hwnd, NativeMethods.GWL_EXSTYLE);
         if ((exStyle & NativeMethods.WS_EX_TOOLWINDOW) != 0) return false;
         if (NativeMethods.GetWindow(hwnd, NativeMethods.GW_OWNER) != 0 &&
@@ -77,13 +80,14 @@ public static class WindowEnumerator
     public static List<nint> ListPickableTopDown() => ListTopLevelTopDown().Where(IsPickable).ToList();
 
     /// <summary>
-    /// Pickable windows topmost first, with process name (without ".exe"), class and title; the
+    /// App windows as the picker takes them, minimized and cloaked ones too (for saving and opening
+    /// saved views), topmost first, with process name (without ".exe"), class and title; the
     /// z-order is the position in this list. Windows whose process has ended are left out.
     /// </summary>
     public static IReadOnlyList<WindowCandidate> ListCandidates()
     {
         var candidates = new List<WindowCandidate>();
-        foreach (var hwnd in ListPickableTopDown())
+        foreach (var hwnd in ListTopLevelTopDown().Where(IsAppWindow))
         {
             NativeMethods.GetWindowThreadProcessId(hwnd, out uint pid);
             string processName;
