@@ -266,7 +266,7 @@ public partial class OutputWindow : Window
             }
 
             if (_border is not null && (resized || moved))
-                _border.Update(layout.Region!.Value);
+                _border.Update(region);
             if (resized || moved)
                 Changed?.Invoke();
             // Release the hold last, after masks and geometry are in place, so the first new frame
@@ -415,6 +415,8 @@ public partial class OutputWindow : Window
         UpdateTitle();
         // Runs after the view is rebuilt so the edition clip and banner apply to the new region.
         ApplyFixedRegionCapturePolicy();
+        // The border was dropped above; the settings build it again around the new region.
+        ApplySettings();
         FitToRegion();
         EnsureClearOfRegion();
         Changed?.Invoke();
@@ -734,6 +736,7 @@ public partial class OutputWindow : Window
                     return;
                 _region = r;
                 ReplaceView(r, startCapture: true);
+                _border?.Update(r);
                 Changed?.Invoke();
             }
             catch (Exception ex)

@@ -138,9 +138,9 @@ public sealed class TrayHost : Window
     /// </summary>
     private static nint LoadTrayIcon(int wanted)
     {
-        var resource = Application.GetResourceStream(new Uri("pack://application:,,,/Assets/app.ico"))!;
+        using var resource = Application.GetResourceStream(new Uri("pack://application:,,,/Assets/app.ico"))!.Stream;
         using var memory = new MemoryStream();
-        resource.Stream.CopyTo(memory);
+        resource.CopyTo(memory);
         var data = memory.ToArray();
 
         // DIRECTORY + DIRENTRYs sit at the start of the .ico; pick the closest frame then slice its

@@ -22,8 +22,8 @@ namespace WindowThis.Controls;
 public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
 {
     /// <summary>
-    /// Guards the _composite reference swap between UI-thread setters and the capture thread, and
-    /// serializes UploadFrame's read of _pixels.
+    /// Held by the capture thread for each frame and by the UI-thread changes to _composite, the
+    /// region, buffers, pipes and cached layers, and serializes UploadFrame's read of _pixels.
     /// </summary>
     private readonly object _lock = new();
     private IReadOnlyList<nint> _composite = Array.Empty<nint>();
@@ -125,38 +125,44 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
         if (region.Width == _region.Width && region.Height == _region.Height
             && region.X == _region.X && region.Y == _region.Y) return;
 
-        // Drag / layout hold: only displace the bitmap — do not allocate pipes or drop WGC sessions.
-        if (region.Width == _region.Width && region.Height == _region.Height)
+        lock (_lock)
         {
+            // Drag / layout hold: only displace the bitmap — do not allocate pipes or drop WGC sessions.
+            // Region mode retargets its pipeline, which captures the screen area itself.
+            if (region.Width == _region.Width && region.Height == _region.Height)
+            {
+                _region = region;
+                if (_composite.Count == 0)
+                    _regionPipeline?.BeginMonitorRegion(region);
+                return;
+            }
+
+            CaptureRegion previous = _region;
             _region = region;
-            return;
+
+            int byteLen = region.Width * region.Height * 4;
+            byte[] newPixels = new byte[byteLen];
+            // Keeps the overlapping part of the old image at its new place, so a resize does not
+            // start from blank.
+            CopyRegionPixels(_pixels, previous, newPixels, region);
+
+            // Do NOT recreate pipelines per mouse move — that reallocates GPU frame pools and
+            // steals capture budget, which makes drag-preview feel massively laggy.
+            _displayBitmap = CreateBitmap(region);
+            _uploadBitmap = CreateBitmap(region);
+            _pixels = newPixels;
+            // The read buffer only grows; it is shared by all window pipes, each sized to its own
+            // window, not the region.
+            if (_windowReadBuf!.Length < byteLen)
+                Array.Resize(ref _windowReadBuf, byteLen);
+            PushPixelsToDisplay();
+            if (FrameHasVisibleContent(_pixels, region.Width, region.Height))
+                _hasStableFrame = true;
+            // Region mode captures a monitor area of exactly the region size, so its pipeline must
+            // match the new size.
+            if (_composite.Count == 0)
+                RebuildRegionPipeline();
         }
-
-        CaptureRegion previous = _region;
-        _region = region;
-
-        int byteLen = region.Width * region.Height * 4;
-        byte[] newPixels = new byte[byteLen];
-        // Keeps the overlapping part of the old image at its new place, so a resize does not start
-        // from blank.
-        CopyRegionPixels(_pixels, previous, newPixels, region);
-
-        // Do NOT recreate pipelines per mouse move — that reallocates GPU frame pools and
-        // steals capture budget, which makes drag-preview feel massively laggy.
-        _displayBitmap = CreateBitmap(region);
-        _uploadBitmap = CreateBitmap(region);
-        _pixels = newPixels;
-        // The read buffer only grows; it is shared by all window pipes, each sized to its own
-        // window, not the region.
-        if (_windowReadBuf!.Length < byteLen)
-            Array.Resize(ref _windowReadBuf, byteLen);
-        PushPixelsToDisplay();
-        if (FrameHasVisibleContent(_pixels, region.Width, region.Height))
-            _hasStableFrame = true;
-        // Region mode captures a monitor area of exactly the region size, so its pipeline must
-        // match the new size.
-        if (_composite.Count == 0)
-            RebuildRegionPipeline();
     }
 
     private void PushPixelsToDisplay()
@@ -222,12 +228,12 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
             // rebuilds pipelines.
             topologyChanged = !SameHwndLists(_composite, next);
             _composite = next;
-        }
 
-        if (topologyChanged)
-            RebuildPipelines();
-        else
-            SyncWindowPipeSizes();
+            if (topologyChanged)
+                RebuildPipelines();
+            else
+                SyncWindowPipeSizes();
+        }
 
         // Runs after the rebuild so the new pipes start fresh sessions; black is published only if
         // a stable frame was showing.
@@ -336,7 +342,9 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
 
             try
             {
-                if (CaptureFrame())
+                bool captured;
+                lock (_lock) captured = CaptureFrame();
+                if (captured)
                 {
                     // If an upload is already pending, this frame is still captured but only the
                     // newest _pixels content gets uploaded.
@@ -380,8 +388,7 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
         }
 
         IReadOnlyList<nint> composite;
-        // A snapshot copy lets the loop iterate without holding the lock while other threads
-        // replace _composite.
+        // A snapshot copy of _composite, which the UI thread replaces between frames.
         lock (_lock) composite = _composite.ToArray();
 
         if (composite.Count > 0)
@@ -466,13 +473,15 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
         return _hasStableFrame;
     }
 
-    private static int CountVisibleCompositeTargets(IReadOnlyList<nint> composite)
+    private int CountVisibleCompositeTargets(IReadOnlyList<nint> composite)
     {
         int n = 0;
         foreach (var hwnd in composite)
         {
             if (!WindowEnumerator.IsShown(hwnd)) continue;
             if (!WindowEnumerator.TryGetBounds(hwnd, out _)) continue;
+            // A window with no pipe (hidden or under 8 px at rebuild) is skipped when compositing.
+            if (!_windowPipes.Any(p => p.Hwnd == hwnd)) continue;
             n++;
         }
 
@@ -633,9 +642,11 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
     {
         int byteLen = srcW * srcH * 4;
         long key = hwnd.ToInt64();
-        // A live read counts only when the buffer fits and the frame is not mostly black;
-        // otherwise the cached layer is used.
-        if (_windowReadBuf!.Length >= byteLen
+        // The shared read buffer grows to fit a window larger than the region. A live read counts
+        // only when the frame is not mostly black; otherwise the cached layer is used.
+        if (_windowReadBuf!.Length < byteLen)
+            _windowReadBuf = new byte[byteLen];
+        if (_windowReadBuf.Length >= byteLen
             && pipe.TryReadPixels(_windowReadBuf)
             && !IsMostlyEmptyWgcFrame(_windowReadBuf, srcW, copyW, copyH))
         {
@@ -742,8 +753,8 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
             return;
         }
 
-        // Holding the lock while reading _pixels excludes the UI-thread paths that take it, but
-        // not the capture loop, which writes without it.
+        // Holding the lock while reading _pixels excludes the capture loop and the UI-thread
+        // paths that take it.
         lock (_lock)
         {
             _uploadBitmap!.WritePixels(
@@ -768,7 +779,7 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
         // Waits at most 2 s for the capture loop to stop; pipelines are disposed even if it has
         // not.
         _thread?.Join(2000);
-        DisposePipelines();
+        lock (_lock) DisposePipelines();
     }
 
     private void DisposePipelines()

@@ -109,8 +109,6 @@ public sealed class WindowCoordinator
         // The output may have been closed while the user was selecting.
         if (!Outputs.Contains(output)) return;
         output.SetRegion(region);
-        // SetRegion drops the border; the settings build it again around the new area.
-        output.ApplySettings();
     });
 
     /// <summary>Lets the user change the windows <paramref name="output"/> combines, starting from its current ones.</summary>

@@ -100,8 +100,8 @@ public sealed class WindowTracker : IDisposable
         if (idObject != NativeMethods.OBJID_WINDOW)
             return;
 
-        var trackedOrDialogWindow = _windows.Contains(hwnd);
-        if (!trackedOrDialogWindow && !WindowEnumerator.IsMenuOrDialogClass(hwnd))
+        var trackedOrDialogWindow = _windows.Contains(hwnd) || WindowEnumerator.IsMenuOrDialogClass(hwnd);
+        if (!trackedOrDialogWindow)
         {
             // Owned popups (toast, tooltip, combo drop-down) belong to the tracked app's
             // windows — let those through too.
