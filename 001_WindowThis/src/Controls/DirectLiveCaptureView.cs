@@ -646,8 +646,7 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
         // only when the frame is not mostly black; otherwise the cached layer is used.
         if (_windowReadBuf!.Length < byteLen)
             _windowReadBuf = new byte[byteLen];
-        if (_windowReadBuf.Length >= byteLen
-            && pipe.TryReadPixels(_windowReadBuf)
+        if (pipe.TryReadPixels(_windowReadBuf)
             && !IsMostlyEmptyWgcFrame(_windowReadBuf, srcW, copyW, copyH))
         {
             StoreLastGoodFrame(key, srcW, srcH, _windowReadBuf);
