@@ -669,7 +669,7 @@ public sealed class RegionSelectionService
         DeleteObject(numFont);
     }
 
-    private static void DrawWrappedText(nint dc, string text, RECT area, uint color, uint format = DT_WORD_BREAK | DT_NOPREFIX)
+    private static void DrawWrappedText(nint dc, string text, RECT area, uint color, uint format = DT_WORDBREAK | DT_NOPREFIX)
     {
         SetTextColor(dc, color);
         SetBkMode(dc, TRANSPARENT);
