@@ -2,7 +2,7 @@ namespace WindowThis.Core;
 
 /// <summary>
 /// Pure presentation formatting + Free-limit gating helpers for the live
-/// selection-feedback chip (era 1.3 / 1.4 combined). No UI types — the caller
+/// selection-feedback chip. No UI types — the caller
 /// supplies its own colors/fonts.
 /// </summary>
 public static class SelectionFeedback

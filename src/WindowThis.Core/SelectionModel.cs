@@ -20,8 +20,8 @@ public sealed record PhysicalRegion(int X, int Y, int Width, int Height)
 
 /// <summary>
 /// Hints for locating the source window again in a later session. Stored in
-/// a view; resolution logic lands in Era 2. Per spec, "handle" is a hint and
-/// never proof of identity — resolution is by attribute, never by handle alone.
+/// a view; windows are found again by these attributes (see CompositionMatching),
+/// never by a window handle.
 /// </summary>
 public sealed record WindowMatcher(
     string ProcessName,
