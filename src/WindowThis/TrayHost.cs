@@ -44,7 +44,7 @@ public sealed class TrayHost : Window
 
     /// <summary>Quit the app (tray "Exit" item) — <see cref="App"/> wires this to its shutdown path.</summary>
     public event Action? ExitRequested;
-    public bool SelectHotkeyRegistered => HotkeyService.Instance.StartCaptureRegistered;
+    public bool StartCaptureHotkeyRegistered => HotkeyService.Instance.StartCaptureRegistered;
     public event Action<Guid>? SavedViewOpenRequested;
 
     /// <summary>Tray tooltip text (active-output count) — last value so re-entering tray setup keeps it accurate.</summary>
@@ -217,7 +217,7 @@ public sealed class TrayHost : Window
         {
             // The notification code lives in the low word of LPARAM.
             var code = (uint)(lParam.ToInt64() & 0xFFFF);
-            if (code == 0x0202) // WM_LBUTTONUP: left click -> open
+            if (code == NativeMethods.WM_LBUTTONUP) // left click -> open
             {
                 OpenRequested?.Invoke();
                 handled = true;

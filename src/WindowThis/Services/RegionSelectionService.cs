@@ -20,10 +20,6 @@ public sealed class RegionSelectionService
     /// both layers.
     /// </summary>
     private const uint KeyColor = 0x00FF00FF; // magenta = transparent in the layered dim window
-    /// <summary>
-    /// SRCCOPY raster operation: the blit copies the source straight over the destination.
-    /// </summary>
-    private const uint SrcCopy = 0x00CC0020;
     private const uint AccentColor = 0x00FE620F; // #0F62FE as BGR
     private const uint HoverColor = 0x00FFAA78;  // lighter blue for hover outline
     private const uint IncludedGreen = 0x0082C784; // #84C782 as BGR — signals "added to the shot"
@@ -58,7 +54,7 @@ public sealed class RegionSelectionService
     private double _scale = 1.0;
     private bool _dragging;
     private bool _shown;
-    private int _sx, _sy, _cx, _cy;
+    private int _dragStartX, _dragStartY, _dragX, _dragY;
     private readonly List<nint> _picked = new();
     private nint _hover;
     private List<nint> _pickableCycle = new();
@@ -268,7 +264,7 @@ public sealed class RegionSelectionService
             case WM_LBUTTONDOWN:
                 // Mouse positions are client coordinates relative to the virtual-screen origin,
                 // not screen coordinates.
-                _sx = _cx = LoX(lParam); _sy = _cy = HiY(lParam);
+                _dragStartX = _dragX = LoX(lParam); _dragStartY = _dragY = HiY(lParam);
                 _dragging = true; SetCapture(hwnd); Invalidate(); return 0;
             case WM_MOUSEMOVE:
                 if (!_dragging) break;
@@ -423,15 +419,15 @@ public sealed class RegionSelectionService
 
     private RECT CurrentRect() => new()
     {
-        Left = Math.Min(_sx, _cx), Top = Math.Min(_sy, _cy),
-        Right = Math.Max(_sx, _cx), Bottom = Math.Max(_sy, _cy)
+        Left = Math.Min(_dragStartX, _dragX), Top = Math.Min(_dragStartY, _dragY),
+        Right = Math.Max(_dragStartX, _dragX), Bottom = Math.Max(_dragStartY, _dragY)
     };
 
     /// <summary>Applies the raw mouse coords without clamping.</summary>
-    private void UpdateDragPoint(int rawCx, int rawCy)
+    private void UpdateDragPoint(int rawX, int rawY)
     {
-        _cx = rawCx;
-        _cy = rawCy;
+        _dragX = rawX;
+        _dragY = rawY;
     }
 
     private static void FillR(nint dc, int l, int t, int r, int b, nint brush)
@@ -485,7 +481,7 @@ public sealed class RegionSelectionService
                 FillRect(s.Dc, ref r, key);
                 DeleteObject(key);
             }
-            BitBlt(dc, 0, 0, _vw, _vh, s.Dc, 0, 0, SrcCopy);
+            BitBlt(dc, 0, 0, _vw, _vh, s.Dc, 0, 0, SRCCOPY);
         }
         EndPaint(hwnd, ref ps);
     }
@@ -518,7 +514,7 @@ public sealed class RegionSelectionService
                 DrawPickBar(hdc, white, accent);
             }
             DeleteObject(key); DeleteObject(white); DeleteObject(accent); DeleteObject(hover);
-            BitBlt(dc, 0, 0, _vw, _vh, hdc, 0, 0, SrcCopy);
+            BitBlt(dc, 0, 0, _vw, _vh, hdc, 0, 0, SRCCOPY);
         }
         EndPaint(hwnd, ref ps);
     }
@@ -530,12 +526,12 @@ public sealed class RegionSelectionService
         int th = Math.Max(2, (int)Math.Round(2 * _scale));
         // The outline is pushed out by its own thickness plus one so it surrounds the selection
         // rather than covering its edge pixels.
-        int o = th + 1; // marquee sits just outside the captured rectangle
-        int L = r.Left - o, T = r.Top - o, R = r.Right + o, B = r.Bottom + o;
+        int outset = th + 1; // marquee sits just outside the captured rectangle
+        int L = r.Left - outset, T = r.Top - outset, R = r.Right + outset, B = r.Bottom + outset;
 
         DashRect(dc, L, T, R, B, th, (int)(8 * _scale), (int)(6 * _scale), white);
 
-        int h = (int)Math.Round(10 * _scale);
+        int handleSize = (int)Math.Round(10 * _scale);
         int outline = Math.Max(2, (int)Math.Round(2 * _scale));
         int midX = (L + R) / 2, midY = (T + B) / 2;
         var handles = new List<(int x, int y)> { (L, T), (R, T), (L, B), (R, B) };
@@ -547,8 +543,8 @@ public sealed class RegionSelectionService
         {
             // An accent square slightly larger than the white one leaves an accent ring of width
             // outline around each handle.
-            FillR(dc, hx - h / 2 - outline, hy - h / 2 - outline, hx + h / 2 + outline, hy + h / 2 + outline, accent);
-            FillR(dc, hx - h / 2, hy - h / 2, hx + h / 2, hy + h / 2, white);
+            FillR(dc, hx - handleSize / 2 - outline, hy - handleSize / 2 - outline, hx + handleSize / 2 + outline, hy + handleSize / 2 + outline, accent);
+            FillR(dc, hx - handleSize / 2, hy - handleSize / 2, hx + handleSize / 2, hy + handleSize / 2, white);
         }
     }
 
@@ -687,14 +683,14 @@ public sealed class RegionSelectionService
         // Solid dark bar with a thin grey border.
         nint barBr = CreateSolidBrush(0x00121212);
         FillR(dc, bar.Left, bar.Top, bar.Right, bar.Bottom, barBr);
-        nint np = SelectObject(dc, GetStockObject(NULL_PEN));
-        nint ob = SelectObject(dc, barBr);
+        nint oldPen = SelectObject(dc, GetStockObject(NULL_PEN));
+        nint oldBrush = SelectObject(dc, barBr);
         int rad = (int)(16 * sc);
         RoundRect(dc, bar.Left, bar.Top, bar.Right, bar.Bottom, rad, rad);
-        nint borderP = CreateSolidBrush(0x00404040);
-        FrameR(dc, bar.Left, bar.Top, bar.Right, bar.Bottom, Math.Max(1, (int)sc), borderP);
-        DeleteObject(borderP);
-        SelectObject(dc, np); SelectObject(dc, ob); DeleteObject(barBr);
+        nint borderBrush = CreateSolidBrush(0x00404040);
+        FrameR(dc, bar.Left, bar.Top, bar.Right, bar.Bottom, Math.Max(1, (int)sc), borderBrush);
+        DeleteObject(borderBrush);
+        SelectObject(dc, oldPen); SelectObject(dc, oldBrush); DeleteObject(barBr);
 
         // DONE button: grey when disabled, lighter blue on hover, accent otherwise.
         nint bg = CreateSolidBrush(
@@ -702,7 +698,7 @@ public sealed class RegionSelectionService
         SelectObject(dc, bg);
         int bRad = (int)(14 * sc);
         RoundRect(dc, donebtn.Left, donebtn.Top, donebtn.Right, donebtn.Bottom, bRad, bRad);
-        SelectObject(dc, np); SelectObject(dc, ob); DeleteObject(bg);
+        SelectObject(dc, oldPen); SelectObject(dc, oldBrush); DeleteObject(bg);
 
         nint fBold = CreateFontW(-(int)(19 * sc), 0, 0, 0, 700, 0, 0, 0, DEFAULT_CHARSET, 0, 0, CLEARTYPE_QUALITY, 0, "Segoe UI");
         nint fMeta = CreateFontW(-(int)(15 * sc), 0, 0, 0, 600, 0, 0, 0, DEFAULT_CHARSET, 0, 0, CLEARTYPE_QUALITY, 0, "Segoe UI");
@@ -758,7 +754,7 @@ public sealed class RegionSelectionService
 
         // DONE text
         SelectObject(dc, fBold);
-        SetTextColor(dc, canComplete ? (uint)0x00FFFFFF : 0x00999999);
+        SetTextColor(dc, canComplete ? White : 0x00999999);
         string done = count == 0
             ? Strings.Picker_Done
             : (canComplete ? Strings.Picker_DoneEnter : Strings.Picker_Done);
