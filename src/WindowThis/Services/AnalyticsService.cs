@@ -76,13 +76,10 @@ public sealed class AnalyticsService
         var settings = SettingsService.Current;
         var size = ViewSizeMeasurer.Measure(region);
         var metrics = MonitorMetrics.GetDesktopMetrics();
-        var monitorCount = metrics.MonitorCount;
-        var largestWidth = metrics.LargestWidth;
-        var largestHeight = metrics.LargestHeight;
-        var capability = EntitlementService.Instance.Current;
+        var entitlements = EntitlementService.Instance.Current;
         // Contexts with no pixel cap, such as Pro, always report false here.
-        var overFreeLimit = capability.MaxViewPixels.HasValue
-            && SelectionFeedback.IsOverFreeLimit(size, capability);
+        var overFreeLimit = entitlements.MaxViewPixels.HasValue
+            && SelectionFeedback.IsOverFreeLimit(size, entitlements);
 
         // The combined window count is only sent for composite captures and is 0 for every other
         // mode, so area captures never carry a stray count.
@@ -100,9 +97,9 @@ public sealed class AnalyticsService
             ["height"] = region.Height,
             ["normalized_width"] = size.NormalizedWidth,
             ["normalized_height"] = size.NormalizedHeight,
-            ["monitor_count"] = monitorCount,
-            ["largest_monitor_width"] = largestWidth,
-            ["largest_monitor_height"] = largestHeight,
+            ["monitor_count"] = metrics.MonitorCount,
+            ["largest_monitor_width"] = metrics.LargestWidth,
+            ["largest_monitor_height"] = metrics.LargestHeight,
             ["edition"] = EntitlementService.Instance.Edition.ToString(),
             ["over_free_limit"] = overFreeLimit,
         });

@@ -148,8 +148,8 @@ public static class SavedViewOperations
     private static AreaSpec AreaOf(OutputWindow output)
     {
         var region = output.Region;
-        var bounds = MonitorMetrics.TryGetMonitorOf(region, out _, out var monitor)
-            ? ToPhysical(monitor)
+        var bounds = MonitorMetrics.TryGetMonitorOf(region, out _, out var monitorRect)
+            ? ToPhysical(monitorRect)
             : CaptureRegionMapping.ToPhysical(region);
         return new AreaSpec(CaptureRegionMapping.ToPhysical(region), bounds);
     }
