@@ -16,7 +16,7 @@ namespace WindowThis;
 
 /// <summary>
 /// One live copy of a selected screen region.  Capture engine
-/// (WGC / DirectX / GDI) is chosen from user settings at creation.
+/// (Direct / Classic) is chosen from user settings at creation.
 /// </summary>
 public partial class OutputWindow : Window
 {
@@ -84,7 +84,7 @@ public partial class OutputWindow : Window
         Panel.SetZIndex(_view.AsImage, 0);
         Panel.SetZIndex(OverLimitBanner, 10);
         Panel.SetZIndex(PrivacyPauseOverlay, 15);
-        OverLimitBannerText.Text = "This view is larger than WindowThis Free allows. Only the largest included area is shown.";
+        OverLimitBannerText.Text = SelectionFeedback.FreeLiveClipBanner;
 
         // The handle exists only after SourceInitialized; code that calls Win32 on _hwnd returns
         // early until then.
@@ -209,10 +209,7 @@ public partial class OutputWindow : Window
         try
         {
             var layout = _tracker.Compute();
-            CaptureRegion region;
-            if (layout.Region is CaptureRegion r)
-                region = r;
-            else
+            if (layout.Region is not CaptureRegion region)
             {
                 // All sources closed or unsharable — show a quiet empty output.
                 SetOverFreeLimit(false);
@@ -241,7 +238,7 @@ public partial class OutputWindow : Window
             // use the new bounds.
             _region = region;    // picture/mask offsets are relative to capture
 
-            // A DirectX view can retarget its capture region in place;
+            // A Direct view can retarget its capture region in place;
             // other views are rebuilt at the new size.
             if (resized && _view is DirectLiveCaptureView direct)
                 direct.SetCaptureRegion(region);
@@ -470,9 +467,8 @@ public partial class OutputWindow : Window
     {
         // Privacy pause does not pause capture; the overlay only covers it, while freeze and
         // minimize stop frames.
-        var paused = WindowState == WindowState.Minimized ||
-                     _streamMode == OutputStreamMode.Frozen;
-        _view.Paused = paused;
+        _view.Paused = WindowState == WindowState.Minimized ||
+                       _streamMode == OutputStreamMode.Frozen;
     }
 
     private void RefreshPrivacyPauseMessage()
@@ -594,7 +590,7 @@ public partial class OutputWindow : Window
         if (monitors.Count < 2 || _hwnd == IntPtr.Zero) return;
         if (WindowState != WindowState.Normal) WindowState = WindowState.Normal;
 
-        var current = NativeMethods.MonitorFromWindow(_hwnd, 2 /* MONITOR_DEFAULTTONEAREST */);
+        var current = NativeMethods.MonitorFromWindow(_hwnd, NativeMethods.MONITOR_DEFAULTTONEAREST);
         int idx = monitors.FindIndex(m => m.M == current);
         // An unknown current monitor gives index -1, so the wrap-around picks the first monitor in
         // left-to-right order.

@@ -423,7 +423,7 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
             }
 
             if (!ok)
-                return !_hasStableFrame && MarkStable(false);
+                return false;
 
             _hasStableFrame = true;
             return true;
@@ -493,11 +493,11 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
         if (pixels.Length < width * height * 4) return false;
         // Samples about a 16x16 grid; any channel above 18 counts as content, so near-black frames
         // count as empty.
-        int stride = Math.Max(1, width / 16);
-        int strideY = Math.Max(1, height / 16);
-        for (int y = 0; y < height; y += strideY)
+        int stepX = Math.Max(1, width / 16);
+        int stepY = Math.Max(1, height / 16);
+        for (int y = 0; y < height; y += stepY)
         {
-            for (int x = 0; x < width; x += stride)
+            for (int x = 0; x < width; x += stepX)
             {
                 int i = y * width * 4 + x * 4;
                 if (pixels[i] > 18 || pixels[i + 1] > 18 || pixels[i + 2] > 18)
@@ -693,14 +693,14 @@ public sealed class DirectLiveCaptureView : Image, ILiveCaptureView
 
         // Samples about a 12x12 grid; with 144 samples, 133 or more dark ones (92%) mark the frame
         // as empty.
-        int stride = Math.Max(1, copyW / 12);
-        int strideY = Math.Max(1, copyH / 12);
+        int stepX = Math.Max(1, copyW / 12);
+        int stepY = Math.Max(1, copyH / 12);
         int black = 0;
         int total = 0;
 
-        for (int y = 0; y < copyH; y += strideY)
+        for (int y = 0; y < copyH; y += stepY)
         {
-            for (int x = 0; x < copyW; x += stride)
+            for (int x = 0; x < copyW; x += stepX)
             {
                 // Rows are indexed with the pipe's full width srcW even though only copyW columns
                 // are sampled.
